@@ -615,10 +615,12 @@ class Program
                 var desc = Node(n, "SalesDesc");
                 if (string.IsNullOrEmpty(desc)) desc = Node(n, "Desc");
                 if (string.IsNullOrEmpty(desc)) desc = Node(n, "ItemDesc");
+                if (string.IsNullOrEmpty(desc)) desc = Node(n, "SalesOrPurchase/Desc");
+                if (string.IsNullOrEmpty(desc)) desc = Node(n, "SalesAndPurchase/SalesDesc");
                 sb.Append($"\"description\":\"{Esc(desc)}\",");
                 // Price/Cost might be under SalesOrPurchase or SalesAndPurchase
-                sb.Append($"\"price\":{Dec(n, "SalesOrPurchase/Price", "SalesPrice", "Price")},");
-                sb.Append($"\"cost\":{Dec(n, "SalesOrPurchase/Cost", "PurchaseCost", "Cost")},");
+                sb.Append($"\"price\":{Dec(n, "SalesOrPurchase/Price", "SalesAndPurchase/SalesPrice", "SalesPrice", "Price")},");
+                sb.Append($"\"cost\":{Dec(n, "SalesOrPurchase/Cost", "SalesAndPurchase/PurchaseCost", "PurchaseCost", "Cost")},");
                 var incomeAccountId = Nested(n, "IncomeAccountRef", "ListID");
                 if (string.IsNullOrEmpty(incomeAccountId)) incomeAccountId = Nested(n, "SalesAndPurchase/IncomeAccountRef", "ListID");
                 if (string.IsNullOrEmpty(incomeAccountId)) incomeAccountId = Nested(n, "SalesOrPurchase/AccountRef", "ListID");
