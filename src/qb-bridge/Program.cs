@@ -239,7 +239,7 @@ class Program
     {
         var body = "";
         if (!queryRq.Contains("Transfer") && !queryRq.Contains("TimeTracking")
-            && !queryRq.Contains("Charge") && !queryRq.Contains("ARRefund")
+            && queryRq != "ChargeQueryRq" && !queryRq.Contains("ARRefund")
             && !queryRq.Contains("BuildAssembly"))
             body += "<IncludeLineItems>true</IncludeLineItems>";
         
@@ -1137,7 +1137,7 @@ class Program
         {
             var node = parent.SelectSingleNode(name);
             if (node != null && decimal.TryParse(node.InnerText, NumberStyles.Number, CultureInfo.InvariantCulture, out var val))
-                return val.ToString("0.00", CultureInfo.InvariantCulture);
+                return val.ToString("0.00####", CultureInfo.InvariantCulture);
         }
         return "0.00";
     }

@@ -1,7 +1,8 @@
 // A plain stand-in for QuickBooks Desktop's qbXML request processor (the COM library QBXMLRP2Lib),
 // used because QuickBooks can't run here. Only what qb-bridge calls is here, written from its calls.
 // The company open in QuickBooks is a company file: an XML document whose root holds qbXML <X>Ret
-// elements. Each <X>QueryRq is answered with copies of those <X>Ret elements, read at the time of the request.
+// elements. Each <X>QueryRq is answered with copies of those <X>Ret elements, read at the time of the request;
+// as in QuickBooks, a transaction's line items come back only when the query says IncludeLineItems.
 using System;
 using System.IO;
 using System.Linq;
@@ -50,6 +51,7 @@ public class RequestProcessor2Class : RequestProcessor2
             var type = query.Name[..^"QueryRq".Length];
             var max = int.TryParse(query.SelectSingleNode("MaxReturned")?.InnerText, out var m) ? m : int.MaxValue;
             var keep = query.SelectNodes("IncludeRetElement")!.Cast<XmlNode>().Select(e => e.InnerText).ToList();
+            var lineItems = query.SelectSingleNode("IncludeLineItems")?.InnerText == "true";
 
             var queryRs = rs.CreateElement(type + "QueryRs");
             foreach (XmlNode ret in company.DocumentElement!.SelectNodes(type + "Ret")!)
@@ -59,6 +61,9 @@ public class RequestProcessor2Class : RequestProcessor2
                 if (keep.Count > 0)
                     foreach (var child in copy.ChildNodes.Cast<XmlNode>().Where(c => !keep.Contains(c.Name)).ToList())
                         copy.RemoveChild(child);
+                if (!lineItems)
+                    foreach (var line in copy.ChildNodes.Cast<XmlNode>().Where(c => c.Name.EndsWith("LineRet") || c.Name.EndsWith("LineGroupRet")).ToList())
+                        copy.RemoveChild(line);
                 queryRs.AppendChild(copy);
             }
             var found = queryRs.HasChildNodes;

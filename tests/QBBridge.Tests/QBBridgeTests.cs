@@ -73,7 +73,7 @@ public class QBBridgeTests
 
         Assert.Equal(ListKeys.Concat(TxnKeys).Append("clearedStatuses"), Keys(all));
         Assert.Equal("Harbor Bakery", all.GetProperty("company").GetProperty("companyName").GetString());
-        Assert.Equal(new[] { "10-A", "11-A", "12-A", "13-A" }, Strings(all.GetProperty("accounts"), "listID"));
+        Assert.Equal(new[] { "10-A", "11-A", "12-A", "13-A", "14-A" }, Strings(all.GetProperty("accounts"), "listID"));
         Assert.Equal(new[] { "Mill Supply Co", "Coastal Power" }, Strings(all.GetProperty("vendors"), "name"));
         Assert.Equal("Biweekly", all.GetProperty("employees")[0].GetProperty("payPeriod").GetString());
         Assert.Equal(new[] { "Net 15" }, Strings(all.GetProperty("terms"), "name"));
@@ -164,6 +164,9 @@ public class QBBridgeTests
         Assert.Equal("13-A", checkLine.GetProperty("accountListID").GetString());
         Assert.Equal("Electricity", checkLine.GetProperty("description").GetString());
 
+        var chargeLine = Assert.Single(all.GetProperty("creditCardCharges")[0].GetProperty("lines").EnumerateArray());
+        Assert.Equal("Baking trays", chargeLine.GetProperty("description").GetString());
+
         var depositLine = Assert.Single(all.GetProperty("deposits")[0].GetProperty("lines").EnumerateArray());
         Assert.Equal(45.50m, depositLine.GetProperty("amount").GetDecimal());
 
@@ -171,6 +174,7 @@ public class QBBridgeTests
         Assert.Equal(new[] { "Delivery", "Paper bag" }, Strings(invoiceLines, "itemName"));
         Assert.Equal(62m, invoiceLines[1].GetProperty("quantity").GetDecimal());
         Assert.Equal(0.25m, invoiceLines[1].GetProperty("rate").GetDecimal());
+        Assert.Equal(0.125m, all.GetProperty("invoices")[1].GetProperty("lines")[1].GetProperty("rate").GetDecimal());
 
         Assert.Equal(new[] { "Flour" }, Strings(all.GetProperty("bills")[0].GetProperty("lines"), "description"));
 
