@@ -58,12 +58,9 @@ public class RequestProcessor2Class : RequestProcessor2
             {
                 if (queryRs.ChildNodes.Count >= max) break;
                 var copy = rs.ImportNode(ret, true);
-                if (keep.Count > 0)
-                    foreach (var child in copy.ChildNodes.Cast<XmlNode>().Where(c => !keep.Contains(c.Name)).ToList())
-                        copy.RemoveChild(child);
-                if (!lineItems)
-                    foreach (var line in copy.ChildNodes.Cast<XmlNode>().Where(c => c.Name.EndsWith("LineRet") || c.Name.EndsWith("LineGroupRet")).ToList())
-                        copy.RemoveChild(line);
+                foreach (var child in copy.ChildNodes.Cast<XmlNode>().Where(c => (keep.Count > 0 && !keep.Contains(c.Name))
+                             || (!lineItems && (c.Name.EndsWith("LineRet") || c.Name.EndsWith("LineGroupRet")))).ToList())
+                    copy.RemoveChild(child);
                 queryRs.AppendChild(copy);
             }
             var found = queryRs.HasChildNodes;
