@@ -249,7 +249,7 @@ class Program
             queryRq == "VendorCreditQueryRq")
             body += "<IncludeLinkedTxns>true</IncludeLinkedTxns>";
 
-        // Step 1: For banking transactions, query TxnID+ClearedStatus via IncludeRetElement
+        // For banking transactions, query TxnID+ClearedStatus via IncludeRetElement
         // so we can merge it into the main results (QBXML doesn't include it in main body)
         bool supportsClearedStatus = queryRq == "CheckQueryRq" || queryRq == "DepositQueryRq" ||
                                       queryRq == "TransferQueryRq" || queryRq == "CreditCardChargeQueryRq" ||
@@ -286,7 +286,7 @@ class Program
             }
         }
 
-        // Step 2: Run the main query
+        // Run the main query
         var xmlReq = BuildRequest(queryRq, body);
         Append(sb, ref first, key, () => ExportTxnGeneric(rp, ticket, xmlReq, retNode, txnType, clearedMap));
     }
