@@ -260,17 +260,17 @@ class Program
         {
             try
             {
-                var cleanedBody = "<IncludeRetElement>TxnID</IncludeRetElement>" +
+                var clearedBody = "<IncludeRetElement>TxnID</IncludeRetElement>" +
                                  "<IncludeRetElement>ClearedStatus</IncludeRetElement>";
-                var cleanedReq = BuildRequest(queryRq, cleanedBody);
-                var cleanedXml = rp.ProcessRequest(ticket, cleanedReq);
-                var cleanedDoc = new XmlDocument();
-                cleanedDoc.LoadXml(cleanedXml);
-                var cleanedNodes = cleanedDoc.SelectNodes("//" + retNode);
-                if (cleanedNodes != null)
+                var clearedReq = BuildRequest(queryRq, clearedBody);
+                var clearedXml = rp.ProcessRequest(ticket, clearedReq);
+                var clearedDoc = new XmlDocument();
+                clearedDoc.LoadXml(clearedXml);
+                var clearedNodes = clearedDoc.SelectNodes("//" + retNode);
+                if (clearedNodes != null)
                 {
                     clearedMap = new Dictionary<string, string>();
-                    foreach (XmlNode n in cleanedNodes)
+                    foreach (XmlNode n in clearedNodes)
                     {
                         var txnId = Node(n, "TxnID");
                         var cleared = Node(n, "ClearedStatus");
