@@ -625,21 +625,21 @@ class Program
                 if (string.IsNullOrEmpty(incomeAccountId)) incomeAccountId = Nested(n, "SalesAndPurchase/IncomeAccountRef", "ListID");
                 if (string.IsNullOrEmpty(incomeAccountId)) incomeAccountId = Nested(n, "SalesOrPurchase/AccountRef", "ListID");
                 if (string.IsNullOrEmpty(incomeAccountId)) {
-                    var sop1 = n.SelectSingleNode("SalesOrPurchase");
-                    if (sop1 != null) incomeAccountId = Nested(sop1, "AccountRef", "ListID");
+                    var salesOrPurchase = n.SelectSingleNode("SalesOrPurchase");
+                    if (salesOrPurchase != null) incomeAccountId = Nested(salesOrPurchase, "AccountRef", "ListID");
                 }
                 if (string.IsNullOrEmpty(incomeAccountId)) {
-                    var sap1 = n.SelectSingleNode("SalesAndPurchase");
-                    if (sap1 != null) incomeAccountId = Nested(sap1, "IncomeAccountRef", "ListID");
+                    var salesAndPurchase = n.SelectSingleNode("SalesAndPurchase");
+                    if (salesAndPurchase != null) incomeAccountId = Nested(salesAndPurchase, "IncomeAccountRef", "ListID");
                 }
                 var expenseAccountId = Nested(n, "ExpenseAccountRef", "ListID");
                 if (string.IsNullOrEmpty(expenseAccountId)) {
-                    var sap2 = n.SelectSingleNode("SalesAndPurchase");
-                    if (sap2 != null) expenseAccountId = Nested(sap2, "ExpenseAccountRef", "ListID");
+                    var salesAndPurchase = n.SelectSingleNode("SalesAndPurchase");
+                    if (salesAndPurchase != null) expenseAccountId = Nested(salesAndPurchase, "ExpenseAccountRef", "ListID");
                 }
                 if (string.IsNullOrEmpty(expenseAccountId)) {
-                    var sop2 = n.SelectSingleNode("SalesOrPurchase");
-                    if (sop2 != null) expenseAccountId = Nested(sop2, "AccountRef", "ListID");
+                    var salesOrPurchase = n.SelectSingleNode("SalesOrPurchase");
+                    if (salesOrPurchase != null) expenseAccountId = Nested(salesOrPurchase, "AccountRef", "ListID");
                 }
                 sb.Append($"\"incomeAccountListID\":\"{Esc(incomeAccountId)}\",");
                 sb.Append($"\"expenseAccountListID\":\"{Esc(expenseAccountId)}\",");
