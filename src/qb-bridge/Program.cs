@@ -594,11 +594,11 @@ class Program
     }
 
     private static void ExportItemType(RequestProcessor2 rp, string ticket,
-        string queryReq, string retNode, string itemType, StringBuilder sb, ref bool first)
+        string queryRq, string retNode, string itemType, StringBuilder sb, ref bool first)
     {
         try
         {
-            var xmlReq = BuildRequest(queryReq, "<ActiveStatus>All</ActiveStatus>");
+            var xmlReq = BuildRequest(queryRq, "<ActiveStatus>All</ActiveStatus>");
             var xmlResp = rp.ProcessRequest(ticket, xmlReq);
             var doc = new XmlDocument(); doc.LoadXml(xmlResp);
 
