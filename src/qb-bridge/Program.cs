@@ -120,7 +120,7 @@ class Program
         var rp = Connect(out var ticket);
         try
         {
-            var response = rp.ProcessRequest(ticket, BuildRequest("CompanyQueryRq", ""));
+            rp.ProcessRequest(ticket, BuildRequest("CompanyQueryRq", ""));
             Console.WriteLine("{\"success\":true,\"message\":\"Connected to QuickBooks successfully.\"}");
             return 0;
         }
