@@ -1110,7 +1110,7 @@ class Program
                     }
                 }
             }
-            Console.Error.WriteLine($"  clearedStatuses: exported {(first ? (object)0 : "some")} records");
+            Console.Error.WriteLine($"  clearedStatuses: exported {(first ? "0" : "some")} records");
         }
         catch (Exception ex)
         {
